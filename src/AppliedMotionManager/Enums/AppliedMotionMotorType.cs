@@ -1,0 +1,10 @@
+namespace AppliedMotionManager.Enums
+{
+    /// <summary>
+    /// Represents the supported applied motion motors.
+    /// </summary>
+    public enum AppliedMotionMotorType
+    {
+        TSM23X3BIP
+    }
+}

@@ -1,0 +1,8 @@
+namespace AppliedMotionManager.Models
+{
+    public enum MotorDirection : byte
+    {
+        Clockwise,
+        CounterClockwise
+    }
+}
