@@ -98,7 +98,7 @@ namespace AppliedMotionManager.Services
                 if (devDesc.Enabled)
                 {
                     //Try to connect.
-                    motor.Connect(silent: true);
+                    motor.Connect(blocking: true);
 
                     OnDeviceConnected?.Invoke(this, new DeviceOpenedEventArgs(motor));
 
