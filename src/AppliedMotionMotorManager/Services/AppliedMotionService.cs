@@ -60,7 +60,7 @@ namespace AppliedMotionManager.Services
 
         public override event EventHandler? OnDeviceDisconnected;
 
-        public override HardwareDeviceType DeviceType => HardwareDeviceType.AppliedMotionMotor;
+        public override HardwareDeviceType DeviceType => HardwareDeviceType.AppliedMotionsMotor;
 
         #endregion
 
