@@ -801,7 +801,7 @@ namespace AppliedMotionManager.Devices
             if (!expectsResponse)
                 return DecodedResponse<TValue>.CreateValidResponse(commandToSend, default);
 
-            var parameterStr = Encoding.ASCII.GetString(rawResponse, 2, bytesRead - 1);
+            var parameterStr = Encoding.ASCII.GetString(rawResponse, 2, bytesRead - 3);
 
             if (string.IsNullOrEmpty(parameterStr))
                 throw new InvalidOperationException("Response could not be decoded. Decoded text is empty.");
