@@ -624,7 +624,7 @@ namespace AppliedMotionManager.Devices
         {
             SendSetBasicCommand(
                 GetSoftwareLimitCommand(position.Direction),
-                new MotorParameters(position.UnsignedSteps),
+                new MotorParameters(position.SignedSteps),
                 GeneralCommandTimeout);
         }
         #region Utils
