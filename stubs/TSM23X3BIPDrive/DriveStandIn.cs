@@ -18,16 +18,15 @@ public sealed class DriveStandIn : IDisposable
     private readonly Lock _sync = new();
     private readonly Dictionary<string, double> _values =
         SavedKeys.Concat(["DI", "SP", "EP"]).ToDictionary(key => key, _ => 0d);
-    private Dictionary<string, double> _saved;
+    private Dictionary<string, double> _saved = [];
 
-    public bool MotorEnabled { get; private set; }
+    private bool MotorEnabled { get; set; }
     public bool JogEnabled { get; private set; }
     public bool Jogging { get; private set; }
-    public AppliedMotionAlarmStatus Alarm { get; private set; }
+    private AppliedMotionAlarmStatus Alarm { get; set; }
 
     public DriveStandIn(string address)
     {
-        _saved = SavedKeys.ToDictionary(key => key, key => _values[key]);
         _listener = new TcpListener(IPAddress.Parse(address), AppliedMotionControllerBase.DesignedPort);
         _listener.Start();
         new Thread(Accept) { IsBackground = true }.Start();
