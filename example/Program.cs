@@ -17,7 +17,10 @@ var descriptor = new AppliedMotionMotorDescriptor(
 
 var service = new AppliedMotionService();
 service.OnDeviceOpenError += (_, e) =>
-    Console.WriteLine($"{((DeviceErrorEventArgs)e).Message} {((DeviceErrorEventArgs)e).Exception.Message}");
+{
+    var error = (DeviceErrorEventArgs)e;
+    Console.WriteLine($"{error.Message} {error.Exception.Message}");
+};
 
 var motor = service.Open(descriptor)!;
 if (!motor.IsConnected)

@@ -21,6 +21,8 @@ namespace IDEA.Comm.Net.Sockets
         private readonly int _port;
         private Socket? _socket;
 
+        private Socket Socket => _socket ?? throw new InvalidOperationException("Socket is not connected.");
+
         public event SocketEventHandler? OnSocketConnect;
         public event SocketEventHandler? OnSocketDisconnect;
 
@@ -65,7 +67,7 @@ namespace IDEA.Comm.Net.Sockets
 
         public byte[] SendByteArrayMessage(byte[] message, out int bytesRead, int timeoutMs)
         {
-            (_socket ?? throw new InvalidOperationException("Socket is not connected.")).Send(message);
+            Socket.Send(message);
             bytesRead = 0;
             return ReceiveByteArrayMessage(0, ref bytesRead, timeoutMs);
         }
@@ -75,7 +77,7 @@ namespace IDEA.Comm.Net.Sockets
         /// </summary>
         public byte[] ReceiveByteArrayMessage(int bufferSize, ref int bytesRead, int timeoutMs)
         {
-            var socket = _socket ?? throw new InvalidOperationException("Socket is not connected.");
+            var socket = Socket;
             var buffer = new byte[bufferSize > 0 ? bufferSize : DefaultBufferSize];
             socket.ReceiveTimeout = timeoutMs;
             bytesRead = socket.Receive(buffer);
