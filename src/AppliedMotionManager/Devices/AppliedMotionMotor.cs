@@ -637,7 +637,7 @@ namespace AppliedMotionManager.Devices
         /// <summary>
         /// Sends the command expecting a hexa value as a response.
         /// </summary>
-        private int SendGetHexCommand(string command, MotorParameters? parameters = null, int timeout = 300)
+        private int SendGetHexCommand(string command, MotorParameters? parameters = null, int timeout = GeneralCommandTimeout)
         {
             return Convert.ToInt32(SendGetCommandStr(command, parameters, timeout), 16);
         }
@@ -649,7 +649,7 @@ namespace AppliedMotionManager.Devices
         /// <param name="parameters">Parameters that are initialized with command type..</param>
         /// <param name="timeout">Max communication timeout.</param>
         /// <returns>Raw communication response.</returns>
-        private string SendGetCommandStr(string command, MotorParameters? parameters = null, int timeout = 300)
+        private string SendGetCommandStr(string command, MotorParameters? parameters = null, int timeout = GeneralCommandTimeout)
         {
             return SendReceiveStr(command, true, parameters, timeout);
         }
@@ -661,18 +661,18 @@ namespace AppliedMotionManager.Devices
         /// <param name="parameters">Parameters that are initialized with command type..</param>
         /// <param name="timeout">Max communication timeout.</param>
         /// <returns>Primitive parsed response.</returns>
-        private TValue SendGetBasicCommand<TValue>(string command, MotorParameters? parameters = null, int timeout = 300)
+        private TValue SendGetBasicCommand<TValue>(string command, MotorParameters? parameters = null, int timeout = GeneralCommandTimeout)
         {
             return SendReceive<TValue>(command, true, parameters, timeout);
         }
 
-        private void SendSetBasicCommand(string command, MotorParameters? parameters = null, int timeout = 300)
+        private void SendSetBasicCommand(string command, MotorParameters? parameters = null, int timeout = GeneralCommandTimeout)
         {
             SendReceiveStr(command, false, parameters, timeout);
         }
 
         private string SendReceiveStr(string command, bool expectsResponse, MotorParameters? parameters = null,
-            int timeout = 300)
+            int timeout = GeneralCommandTimeout)
         {
             var rawResponse = SendReceive<string>(command, expectsResponse, parameters, timeout);
 
@@ -690,7 +690,7 @@ namespace AppliedMotionManager.Devices
         /// <param name="parameters">The command parameters if any. By default no parameter is used.</param>
         /// <param name="commTimeout">Command local communication timeout.</param>
         private TValue SendReceive<TValue>(string command, bool expectsResponse,
-            MotorParameters? parameters = null, int commTimeout = 300)
+            MotorParameters? parameters = null, int commTimeout = GeneralCommandTimeout)
         {
             if (!IsConnected)
                 throw new InvalidOperationException("Motor is not connected.");
@@ -718,13 +718,12 @@ namespace AppliedMotionManager.Devices
                 if (dRes.InBufferedState || dRes.InCommandMismatch())
                 {
                     var reads = ReadCommandRetries;
-                    var rx = ReadRetriesTimeout;
 
                     while (reads-- > 0)
                     {
                         try
                         {
-                            rawResponse = _client.ReceiveByteArrayMessage(0, ref bytesRead, rx);
+                            rawResponse = _client.ReceiveByteArrayMessage(0, ref bytesRead, ReadRetriesTimeout);
                             dRes = DecodeResponse<TValue>(command, rawResponse, bytesRead,
                                 _returnsCommandDic[command], expectsResponse);
 
