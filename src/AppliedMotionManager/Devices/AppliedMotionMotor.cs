@@ -498,7 +498,7 @@ namespace AppliedMotionManager.Devices
 
         public void MoveToPosition(double millimeters)
         {
-            MoveToPosition(new MotorPosition(ToSteps(millimeters), (IMotorDistanceConverter)null!));
+            MoveToPosition(new MotorPosition(ToSteps(millimeters)));
         }
 
         public void MoveToPosition(MotorPosition position)

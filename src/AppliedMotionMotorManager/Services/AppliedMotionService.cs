@@ -88,7 +88,7 @@ namespace AppliedMotionManager.Services
                 );
             }
 
-            motor.Name = (string)(devDesc.Name ?? String.Empty);
+            motor.Name = devDesc.Name ?? String.Empty;
 
             try
             {
